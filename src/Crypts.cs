@@ -256,7 +256,7 @@ namespace Belvodex {
           if (!ores.TryGetValue(zdo.GetPrefab(), out var vein)) continue;
           var apart = Utils.DistanceXZ(from, zdo.GetPosition());
           if (apart > within) continue;
-          near.Add((Ores[vein.ore], zdo, vein.empty != 0, apart));
+          near.Add((Ores[vein.ore], zdo, zdo.GetBool(FoundMark), apart));
         }
       }
       // Nearest first, by distance across the ground.

@@ -11,6 +11,7 @@ namespace Example {
       world.Ready();
       world.OpenMap();
       foreach (var pin in world.Map.m_pins) System.Console.WriteLine(world.Describe(pin));
+      // The switches stand in the order of their numbers: Crypts, then Metals.
       var metals = world.Map.m_largeRoot.GetComponentsInChildren<UnityEngine.UI.Button>()[1];
       metals.onClick.Invoke();
       Engine.Frame();

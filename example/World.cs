@@ -10,7 +10,7 @@ namespace Example {
     public Minimap Map;
     public Player Player;
     public Terminal Console;
-    public ZDO Floor, Copper, Silver;
+    public ZDO Floor, Copper;
     // Where each place and deposit stands, by name, so that pins can be told apart.
     public readonly Dictionary<string, Vector3> Marks = new Dictionary<string, Vector3>();
     private readonly Dictionary<string, Color> shades = new Dictionary<string, Color>();
@@ -61,10 +61,10 @@ namespace Example {
       // A copper rock of 10 whole pieces and a silver vein out in the open, where a wishbone finds it.
       world.Copper = world.Vein("rock4_copper", new Vector3(40f, 10f, -60f));
       world.Pieces(10);
-      world.Silver = world.Vein("silvervein", new Vector3(-60f, 30f, 70f));
+      var silver = world.Vein("silvervein", new Vector3(-60f, 30f, 70f));
       var vein = new GameObject("silvervein");
-      vein.transform.position = world.Silver.GetPosition();
-      vein.AddComponent<ZNetView>().m_zdo = world.Silver;
+      vein.transform.position = silver.GetPosition();
+      vein.AddComponent<ZNetView>().m_zdo = silver;
       vein.AddComponent<Beacon>();
       // The cave was never explored, so it gets no pin.
       foreach (var mark in world.Marks.Where(mark => mark.Key != "TrollCave02")) world.Map.Explore(mark.Value, 50f);

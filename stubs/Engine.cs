@@ -134,7 +134,6 @@ namespace UnityEngine {
   public struct Vector3 {
     public float x, y, z;
     public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-    public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
     public static float Distance(Vector3 a, Vector3 b) => Mathf.Sqrt((a.x - b.x) * (a.x - b.x) + (a.y - b.y) * (a.y - b.y) + (a.z - b.z) * (a.z - b.z));
     public override string ToString() => string.Format("({0:0.0}, {1:0.0}, {2:0.0})", x, y, z);
   }
@@ -228,7 +227,7 @@ namespace UnityEngine {
     public Texture2D texture { get; private set; }
     public Rect textureRect { get; private set; }
 
-    public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, textureRect = rect, name = texture.name };
+    public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, textureRect = rect };
   }
 
   public static class Time {

@@ -43,7 +43,6 @@ public class ZDO {
   private readonly int prefab;
   private readonly Vector3 position;
   private readonly Dictionary<int, object> values = new Dictionary<int, object>();
-  private readonly Dictionary<ZDOExtraData.ConnectionType, ZDOID> connections = new Dictionary<ZDOExtraData.ConnectionType, ZDOID>();
 
   public ZDO(ZDOID id, int prefab, Vector3 position) {
     m_uid = id;
@@ -54,7 +53,6 @@ public class ZDO {
   public int GetPrefab() => prefab;
   public Vector3 GetPosition() => position;
   public void Set(int hash, object value) => values[hash] = value;
-  public void SetConnection(ZDOExtraData.ConnectionType type, ZDOID target) => connections[type] = target;
   private T Get<T>(int hash, T fallback) => values.TryGetValue(hash, out var value) && value is T kept ? kept : fallback;
   public bool GetBool(int hash, bool fallback = false) => Get(hash, fallback);
   public int GetInt(int hash, int fallback = 0) => Get(hash, fallback);
@@ -62,7 +60,8 @@ public class ZDO {
   public float GetFloat(string name, float fallback = 0f) => Get(name.GetStableHashCode(), fallback);
   public string GetString(int hash, string fallback = "") => Get(hash, fallback);
   public byte[] GetByteArray(int hash) => Get<byte[]>(hash, null);
-  public ZDOID GetConnectionZDOID(ZDOExtraData.ConnectionType type) => connections.TryGetValue(type, out var id) ? id : ZDOID.None;
+  // A connection is kept among the values, under the hash of its type's name.
+  public ZDOID GetConnectionZDOID(ZDOExtraData.ConnectionType type) => Get(type.ToString().GetStableHashCode(), ZDOID.None);
 }
 
 // Keeps every object in the sector of its zone, over a square of sectors around the origin.
@@ -415,8 +414,6 @@ public class Minimap : MonoBehaviour {
 
   public class PinData {
     public Vector3 m_pos;
-    public PinType m_type;
-    public string m_name;
     public Sprite m_icon;
   }
 
@@ -435,7 +432,7 @@ public class Minimap : MonoBehaviour {
   public bool IsExplored(Vector3 point) => explored.Any(area => Utils.DistanceXZ(point, area.at) <= area.radius);
 
   public PinData AddPin(Vector3 position, PinType type, string name, bool save, bool isChecked) {
-    var pin = new PinData { m_pos = position, m_type = type, m_name = name };
+    var pin = new PinData { m_pos = position };
     m_pins.Add(pin);
     return pin;
   }
@@ -462,13 +459,9 @@ public class Terminal {
   }
 
   public class ConsoleCommand {
-    public readonly string Command;
-    public readonly string Description;
     public readonly ConsoleEvent Action;
 
     public ConsoleCommand(string command, string description, ConsoleEvent action) {
-      Command = command;
-      Description = description;
       Action = action;
       commands[command.ToLowerInvariant()] = this;
     }

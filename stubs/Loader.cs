@@ -35,13 +35,13 @@ namespace BepInEx {
 
 namespace BepInEx.Logging {
   public class ManualLogSource {
-    public readonly string SourceName;
+    private readonly string source;
 
     public ManualLogSource(string name) {
-      SourceName = name;
+      source = name;
     }
 
-    private void Log(string level, object data) => Console.WriteLine("[{0,-7}:{1,10}] {2}", level, SourceName, data);
+    private void Log(string level, object data) => Console.WriteLine("[{0,-7}:{1,10}] {2}", level, source, data);
     public void LogInfo(object data) => Log("Info", data);
     public void LogWarning(object data) => Log("Warning", data);
     public void LogError(object data) => Log("Error", data);
@@ -64,7 +64,7 @@ namespace BepInEx.Configuration {
     }
 
     public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) {
-      var entry = new ConfigEntry<T> { Value = defaultValue, Description = description };
+      var entry = new ConfigEntry<T> { Value = defaultValue };
       if (values.TryGetValue(section + "." + key, out var text)) entry.Value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture);
       return entry;
     }
@@ -72,6 +72,5 @@ namespace BepInEx.Configuration {
 
   public class ConfigEntry<T> {
     public T Value;
-    public string Description;
   }
 }

@@ -81,7 +81,7 @@ namespace Example {
 
     // The world starts in the first frame; the server then reads one kind of place a frame.
     public void Ready() {
-      for (var frame = 0; frame <= zones.m_locationsByHash.Count + 1; frame++) Engine.Frame();
+      for (var frame = 0; frame <= zones.m_locationsByHash.Count; frame++) Engine.Frame();
     }
 
     // Opens the large map and plays frames until the pins are drawn, for 10 seconds at most.

@@ -191,12 +191,13 @@ namespace Belvodex {
         location.m_prefab.Load();
         var prefab = location.m_prefab.Asset.GetComponent<Location>();
         inside[location.Hash] = prefab != null && prefab.m_hasInterior;
-        location.m_prefab.Release();
       } catch (System.Exception e) {
         // An unreadable prefab counts as having no inside, so the queue still drains and asks get
         // answered.
         inside[location.Hash] = false;
         log.LogWarning("crypts: the location " + location.m_prefabName + " could not be read: " + e.Message);
+      } finally {
+        location.m_prefab.Release();
       }
       if (unknown.Count == 0) {
         var have = string.Join(", ", inside.Where(kind => kind.Value).Select(kind => NameOf(__instance, kind.Key)).OrderBy(name => name));
@@ -935,7 +936,8 @@ namespace Belvodex {
     // The item in a ring, the colour says how much is left of it.
     private static Sprite Icon(Minimap map, Place place) {
       var item = place.item;
-      // The cache is keyed by item and state, and Unload destroys the sprites and their textures.
+      // The cache is keyed by item and state, and Unload destroys the sprites and their textures,
+      // so only rings made here are kept in it.
       var key = item + " " + place.state;
       if (sprites.TryGetValue(key, out var kept) && kept != null) return kept;
       Sprite artwork = null;
@@ -946,7 +948,7 @@ namespace Belvodex {
       }
       if (artwork == null) artwork = map.GetSprite(Minimap.PinType.Icon3);
       try { kept = Ringed(artwork, place.state); }
-      catch (System.Exception e) { log.LogWarning("crypts: no icon for " + place.item + ": " + e.Message); kept = artwork; }
+      catch (System.Exception e) { log.LogWarning("crypts: no icon for " + place.item + ": " + e.Message); return artwork; }
       sprites[key] = kept;
       return kept;
     }

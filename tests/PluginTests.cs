@@ -95,11 +95,15 @@ public class PluginTests : Session {
   [Fact]
   public void DestroyingThePluginRemovesThePinsTheRpcsAndThePatches() {
     Start();
+    // An icon with no pixels cannot be ringed, so the game's own sprite is pinned as it is.
+    var icons = ObjectDB.instance.GetItemPrefab("SurtlingCore").GetComponent<ItemDrop>().m_itemData.m_shared.m_icons;
+    icons[0] = Sprite.Create(icons[0].texture, new Rect(0, 0, 0, 0), new Vector2(0.5f, 0.5f));
     world.OpenMap();
     Object.Destroy(host.gameObject);
     Assert.Empty(world.Map.m_pins);
     Assert.All(Rpcs, name => Assert.False(Registered(name)));
     Assert.False(Harmony.HasAnyPatches("belvodex.hot"));
+    Assert.True(icons[0] != null && icons[0].texture != null);
   }
 
   [Fact]

@@ -52,7 +52,7 @@ namespace Belvodex {
     /// </summary>
     private const float AnswerAge = 20f;
     private static Dictionary<int, Kind> watched;
-    private static Dictionary<int, (byte ore, byte empty)> ores;
+    private static Dictionary<int, (byte ore, byte pieced)> ores;
     private static HashSet<int> lootHashes;
     private static Queue<ZoneSystem.ZoneLocation> unknown;
     private static ZPackage answer;
@@ -270,8 +270,8 @@ namespace Belvodex {
     internal static bool Pinned(ZDO zdo) {
       if (!ores.TryGetValue(zdo.GetPrefab(), out var vein)) return false;
       if (zdo.GetPosition().y >= InsideFrom) return false;
-      if (Ores[vein.ore] == Hidden && vein.empty == 0 && !zdo.GetBool(FoundMark)) return false;
-      if (Ores[vein.ore] == Copper && vein.empty != 0) {
+      if (Ores[vein.ore] == Hidden && vein.pieced == 0 && !zdo.GetBool(FoundMark)) return false;
+      if (Ores[vein.ore] == Copper && vein.pieced != 0) {
         var stone = Pieces(zdo, Copper);
         if (stone.HasValue) return !(stone.Value.copper < FewCopper);
       }
@@ -398,17 +398,17 @@ namespace Belvodex {
         pack.Write(tally.place.m_position);
         pack.Write(state);
       }
-      var veins = new List<(byte ore, Vector3 position, byte empty)>();
+      var veins = new List<(byte ore, Vector3 position, byte pieced)>();
       foreach (var sector in ZDOMan.instance.m_objectsBySector) {
         if (sector == null) continue;
-        foreach (var zdo in sector) if (ores.TryGetValue(zdo.GetPrefab(), out var vein) && Pinned(zdo)) veins.Add((vein.ore, zdo.GetPosition(), vein.empty));
+        foreach (var zdo in sector) if (ores.TryGetValue(zdo.GetPrefab(), out var vein) && Pinned(zdo)) veins.Add((vein.ore, zdo.GetPosition(), vein.pieced));
       }
       pack.Write(veins.Count);
-      foreach (var (ore, position, empty) in veins) {
+      foreach (var (ore, position, pieced) in veins) {
         pack.Write(ore);
         pack.Write(position.x);
         pack.Write(position.z);
-        pack.Write(empty);
+        pack.Write(pieced);
       }
       // The first count writes one line for every kind of place it found.
       if (!detailed) {
@@ -878,11 +878,11 @@ namespace Belvodex {
         var ore = package.ReadByte();
         var x = package.ReadSingle();
         var z = package.ReadSingle();
-        var empty = package.ReadByte();
+        var pieced = package.ReadByte();
         // Veins arrive without height, so they are pinned at y 0. Their state byte is the second
         // ore byte and picks the ring colour like a place state. An ore index outside the table
         // gives an empty item.
-        places.Add(new Place { item = ore < Ores.Length ? Ores[ore] : "", position = new Vector3(x, 0, z), state = empty, ore = true });
+        places.Add(new Place { item = ore < Ores.Length ? Ores[ore] : "", position = new Vector3(x, 0, z), state = pieced, ore = true });
       }
       redraw = true;
     }

@@ -176,9 +176,9 @@ namespace Belvodex {
       // With no locations yet, the queue stays null and is built again next tick.
       if (unknown == null) {
         unknown = new Queue<ZoneSystem.ZoneLocation>();
-        var loaded = new HashSet<int>();
+        var queued = new HashSet<int>();
         foreach (var found in __instance.m_locationInstances.Values)
-          if (found.m_location != null && found.m_location.m_prefab.IsValid && loaded.Add(found.m_location.Hash))
+          if (found.m_location != null && found.m_location.m_prefab.IsValid && queued.Add(found.m_location.Hash))
             unknown.Enqueue(found.m_location);
         if (unknown.Count == 0) unknown = null;
         return;
@@ -273,26 +273,26 @@ namespace Belvodex {
       if (Ores[vein.ore] == Hidden && vein.pieced == 0 && !zdo.GetBool(FoundMark)) return false;
       if (Ores[vein.ore] == Copper && vein.pieced != 0) {
         var stone = Pieces(zdo, Copper);
-        if (stone.HasValue) return !(stone.Value.copper < FewCopper);
+        if (stone.HasValue) return !(stone.Value.amount < FewCopper);
       }
       return true;
     }
 
     // The pieces of a rock still standing, how many it had, and how much ore those would drop
     // at the resource rate the server runs at.
-    internal static (int left, int whole, float copper)? Pieces(ZDO deposit, string ore) {
+    internal static (int left, int whole, float amount)? Pieces(ZDO deposit, string ore) {
       try {
         var prefab = ZNetScene.instance.GetPrefab(deposit.GetPrefab());
-        var rock = prefab != null ? prefab.GetComponent<MineRock5>() : null;
+        var node = prefab != null ? prefab.GetComponent<MineRock5>() : null;
         var health = deposit.GetString(ZDOVars.s_health, "");
-        if (rock == null || health.Length == 0) return null;
+        if (node == null || health.Length == 0) return null;
         var data = new ZPackage(System.Convert.FromBase64String(health));
         var whole = data.ReadInt();
         // Counts outside 1 to 2000 are taken as unreadable rather than looping over bad data.
         if (whole <= 0 || whole > 2000) return null;
         var left = 0;
         for (var i = 0; i < whole; i++) if (data.ReadSingle() > 0f) left++;
-        return (left, whole, left * PerRoll(rock.m_dropItems, ore) * Game.m_resourceRate);
+        return (left, whole, left * PerRoll(node.m_dropItems, ore) * Game.m_resourceRate);
       } catch (System.Exception e) {
         log.LogWarning(string.Format("crypts: the pieces of the deposit at {0} could not be read: {1}", deposit.GetPosition(), e.Message));
         return null;
@@ -338,15 +338,15 @@ namespace Belvodex {
         var piece = prefab.GetComponentInChildren<PickableItem>(true);
         var container = prefab.GetComponentInChildren<Container>(true);
         var pile = prefab.GetComponentInChildren<DropOnDestroyed>(true);
-        var hill = prefab.GetComponentInChildren<MineRock>(true);
-        var cave = prefab.GetComponentInChildren<MineRock5>(true);
+        var rock = prefab.GetComponentInChildren<MineRock>(true);
+        var node = prefab.GetComponentInChildren<MineRock5>(true);
         var wall = prefab.GetComponentInChildren<Destructible>(true);
         // Which ore the rock gives, read off the prefab.
-        var vein = System.Math.Max(hill != null ? Ore(hill.m_dropItems) : -1, cave != null ? Ore(cave.m_dropItems) : -1);
+        var vein = System.Math.Max(rock != null ? Ore(rock.m_dropItems) : -1, node != null ? Ore(node.m_dropItems) : -1);
         // A drop-on-destroy pile counts as a vein only when every one of its drops is an ore.
-        if (vein < 0 && pile != null && pile.m_dropWhenDestroyed.m_drops.Count > 0 && pile.m_dropWhenDestroyed.m_drops.All(only => only.m_item != null && Ores.Contains(only.m_item.name)))
+        if (vein < 0 && pile != null && pile.m_dropWhenDestroyed.m_drops.Count > 0 && pile.m_dropWhenDestroyed.m_drops.All(drop => drop.m_item != null && Ores.Contains(drop.m_item.name)))
           vein = Ore(pile.m_dropWhenDestroyed);
-        if (vein >= 0) ores[hash] = ((byte)vein, (byte)(cave != null ? 1 : 0));
+        if (vein >= 0) ores[hash] = ((byte)vein, (byte)(node != null ? 1 : 0));
         // Walls are resolved after the loop, since the prefab a wall turns into may come later in
         // the prefab list.
         if (wall != null && wall.m_spawnWhenDestroyed != null) walls.Add((hash, wall.m_spawnWhenDestroyed));
@@ -358,7 +358,7 @@ namespace Belvodex {
         else if (container != null && Drops(container.m_defaultItems)) watched[hash] = Kind.Chest;
         else if (prefab.GetComponentInChildren<Door>(true) != null) {
           // A door is never counted as loot.
-        } else if ((pile != null && Drops(pile.m_dropWhenDestroyed)) || (hill != null && Drops(hill.m_dropItems)) || (cave != null && Drops(cave.m_dropItems))) watched[hash] = Kind.Breakable;
+        } else if ((pile != null && Drops(pile.m_dropWhenDestroyed)) || (rock != null && Drops(rock.m_dropItems)) || (node != null && Drops(node.m_dropItems))) watched[hash] = Kind.Breakable;
         else if (prefab.GetComponentInChildren<CreatureSpawner>(true) != null) watched[hash] = Kind.Spawner;
       }
       // What turns into something breakable or veined when destroyed counts as that too.
@@ -425,7 +425,7 @@ namespace Belvodex {
     private static Dictionary<Vector2s, Tally> Tallies(ZoneSystem zones) {
       var tallies = new Dictionary<Vector2s, Tally>();
       foreach (var entry in zones.m_locationInstances)
-        if (entry.Value.m_location != null && inside.TryGetValue(entry.Value.m_location.Hash, out var handled) && handled) tallies[entry.Key] = new Tally { place = entry.Value };
+        if (entry.Value.m_location != null && inside.TryGetValue(entry.Value.m_location.Hash, out var interior) && interior) tallies[entry.Key] = new Tally { place = entry.Value };
       var proxyHash = zones.m_locationProxyPrefab.name.GetStableHashCode();
       // This set is shared over all places, so objects in sectors around two places are not added
       // twice.
@@ -550,7 +550,7 @@ namespace Belvodex {
     private static float Breaks(ZDO zdo, GameObject prefab, string item) {
       var node = prefab.GetComponentInChildren<MineRock5>(true);
       if (node != null) {
-        var left = zdo != null ? Pieces(zdo, item)?.copper : null;
+        var left = zdo != null ? Pieces(zdo, item)?.amount : null;
         return left ?? node.GetComponentsInChildren<Collider>(true).Length * PerRoll(node.m_dropItems, item) * Game.m_resourceRate;
       }
       var wall = prefab.GetComponentInChildren<Destructible>(true);
@@ -598,9 +598,9 @@ namespace Belvodex {
           break;
         case Kind.RandomPick:
           // No item is chosen until somebody comes near, so it may still be loot.
-          var pile = zdo.GetInt(ZDOVars.s_itemPrefab);
-          if (pile == 0) { nearest.maybe++; break; }
-          if (lootHashes.Contains(pile)) nearest.left++;
+          var chosen = zdo.GetInt(ZDOVars.s_itemPrefab);
+          if (chosen == 0) { nearest.maybe++; break; }
+          if (lootHashes.Contains(chosen)) nearest.left++;
           break;
         case Kind.Chest:
           // Not opened yet is not the same as empty, the container is only filled when somebody comes near,
@@ -628,7 +628,7 @@ namespace Belvodex {
       for (var zx = -1; zx <= 1; zx++)
         for (var zy = -1; zy <= 1; zy++) {
           var zone = new Vector2s(home.x + zx, home.y + zy);
-          if (!zones.m_locationInstances.TryGetValue(zone, out var found) || !found.m_placed || found.m_location == null || !inside.TryGetValue(found.m_location.Hash, out var handled) || !handled) continue;
+          if (!zones.m_locationInstances.TryGetValue(zone, out var found) || !found.m_placed || found.m_location == null || !inside.TryGetValue(found.m_location.Hash, out var interior) || !interior) continue;
           var apart = Utils.DistanceXZ(position, ZoneSystem.GetZonePos(zone));
           if (apart < nearDistance) { nearDistance = apart; place = zone; name = found.m_location.m_prefabName; }
         }
@@ -659,7 +659,7 @@ namespace Belvodex {
       best = default(ZoneSystem.LocationInstance);
       nearest = within;
       foreach (var entry in zones.m_locationInstances) {
-        if (!entry.Value.m_placed || entry.Value.m_location == null || !inside.TryGetValue(entry.Value.m_location.Hash, out var handled) || !handled) continue;
+        if (!entry.Value.m_placed || entry.Value.m_location == null || !inside.TryGetValue(entry.Value.m_location.Hash, out var interior) || !interior) continue;
         var apart = Utils.DistanceXZ(at, entry.Value.m_position);
         if (apart < nearest) { nearest = apart; home = entry.Key; best = entry.Value; }
       }
@@ -865,12 +865,12 @@ namespace Belvodex {
       for (var i = 0; i < count; i++) names.Add(package.ReadString());
       count = package.ReadInt();
       for (var i = 0; i < count; i++) {
-        var name = package.ReadInt();
+        var index = package.ReadInt();
         var position = package.ReadVector3();
         var state = package.ReadByte();
         // A place whose name matches no icon gets an empty item and falls back to the default pin
         // sprite.
-        var drop = Icons.FirstOrDefault(icon => names[name].StartsWith(icon.place)).item ?? "";
+        var drop = Icons.FirstOrDefault(icon => names[index].StartsWith(icon.place)).item ?? "";
         places.Add(new Place { item = drop, position = position, state = state });
       }
       count = package.ReadInt();
@@ -893,9 +893,9 @@ namespace Belvodex {
       var character = __instance.m_character;
       if (host == null || beacon == null || character == null || character != Player.m_localPlayer || ZRoutedRpc.instance == null) return;
       if (Utils.DistanceXZ(character.transform.position, beacon.transform.position) >= beacon.m_range * Close) return;
-      var zdo = beacon.GetComponentInParent<ZNetView>();
-      if (zdo == null || !zdo.IsValid() || !told.Add(zdo.GetZDO().m_uid)) return;
-      ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.instance.GetServerPeerID(), Found, zdo.GetZDO().m_uid);
+      var view = beacon.GetComponentInParent<ZNetView>();
+      if (view == null || !view.IsValid() || !told.Add(view.GetZDO().m_uid)) return;
+      ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.instance.GetServerPeerID(), Found, view.GetZDO().m_uid);
       askedAt = Time.realtimeSinceStartup - AskEvery + 2f;
     }
 
@@ -980,8 +980,8 @@ namespace Belvodex {
             var u = (x - origin) / disc;
             var v = (y - origin) / disc;
             if (u >= 0f && u <= 1f && v >= 0f && v <= 1f) {
-              var icon2 = pixels.GetPixelBilinear(u, v);
-              pixel = new Color(Mathf.Lerp(pixel.r, icon2.r * fade, icon2.a), Mathf.Lerp(pixel.g, icon2.g * fade, icon2.a), Mathf.Lerp(pixel.b, icon2.b * fade, icon2.a), Mathf.Max(pixel.a, icon2.a));
+              var texel = pixels.GetPixelBilinear(u, v);
+              pixel = new Color(Mathf.Lerp(pixel.r, texel.r * fade, texel.a), Mathf.Lerp(pixel.g, texel.g * fade, texel.a), Mathf.Lerp(pixel.b, texel.b * fade, texel.a), Mathf.Max(pixel.a, texel.a));
             }
           }
           buffer[y * IconSize + x] = pixel;

@@ -39,7 +39,7 @@ namespace Belvodex {
     /// These values index count arrays, go over the wire as bytes and choose the ring colour.
     /// </summary>
     private const byte Untouched = 0, Partly = 1, Empty = 2;
-    private static Hot.HotHost host;
+    private static HotHost host;
     private static ManualLogSource log;
 
     /// <summary>
@@ -146,12 +146,12 @@ namespace Belvodex {
       // Only the server answers asks and reports. A client that is not a dedicated server takes
       // answers.
       if (ZNet.instance.IsServer()) {
-        ZRoutedRpc.instance.Register(Ask, new System.Action<long>(OnAsk));
-        ZRoutedRpc.instance.Register<ZDOID>(Found, new System.Action<long, ZDOID>(OnFound));
-        ZRoutedRpc.instance.Register<string>(Measured, new System.Action<long, string>(OnMeasured));
+        ZRoutedRpc.instance.Register(Ask, OnAsk);
+        ZRoutedRpc.instance.Register<ZDOID>(Found, OnFound);
+        ZRoutedRpc.instance.Register<string>(Measured, OnMeasured);
       }
       if (!host.IsDedicatedServer)
-        ZRoutedRpc.instance.Register<ZPackage>(Answer, new System.Action<long, ZPackage>(OnAnswer));
+        ZRoutedRpc.instance.Register<ZPackage>(Answer, OnAnswer);
       // Cached state belongs to one world and is rebuilt for the next.
       places.Clear();
       watched = null;
@@ -250,7 +250,7 @@ namespace Belvodex {
     internal static List<(string name, ZDO zdo, bool found, float near)> Around(Vector3 from, float within) {
       if (ZDOMan.instance == null || ZNetScene.instance == null || ObjectDB.instance == null) return null;
       if (watched == null) Watch();
-      var near = new List<(string, ZDO, bool, float)>();
+      var near = new List<(string name, ZDO zdo, bool found, float near)>();
       foreach (var sector in ZDOMan.instance.m_objectsBySector) {
         if (sector == null) continue;
         foreach (var zdo in sector) {
@@ -261,7 +261,7 @@ namespace Belvodex {
         }
       }
       // Nearest first, by distance across the ground.
-      near.Sort(delegate((string, ZDO, bool, float) a, (string, ZDO, bool, float) b) { return a.Item4.CompareTo(b.Item4); });
+      near.Sort((a, b) => a.near.CompareTo(b.near));
       return near;
     }
 
@@ -451,7 +451,7 @@ namespace Belvodex {
       if (unknown == null || unknown.Count > 0) return "the kinds of places are not read yet, ask again in a minute";
       if (watched == null) Watch();
       var zones = ZoneSystem.instance;
-      var lines = new List<(float, string)>();
+      var lines = new List<(float amount, string text)>();
       var total = 0; var pending = 0; var left = 0f;
       foreach (var entry in Tallies(zones)) {
         var tally = entry.Value;
@@ -474,7 +474,7 @@ namespace Belvodex {
       }
       var summary = string.Format("{0} of {1} places{2} still have loot, about {3:0} of the item in all, {4} more are not made yet as nobody came near. Resource rate {5:0.##}{6}",
         lines.Count, total, part != null ? " with " + part + " in the name" : "", left, pending, Game.m_resourceRate, item != null ? string.Format(", {0} drops {1} times", item, Belvodex.Drops.Rate(item)) : "");
-      return string.Join("\n", new[] { summary }.Concat(lines.OrderByDescending(line => line.Item1).Select(line => line.Item2)));
+      return string.Join("\n", new[] { summary }.Concat(lines.OrderByDescending(line => line.amount).Select(line => line.text)));
     }
 
     // How much of one item the places in a crypt would give between them now, each with loot left by its own
@@ -522,7 +522,7 @@ namespace Belvodex {
         for (var zy = -1; zy <= 1; zy++) {
           objects.Clear();
           ZDOMan.instance.FindObjects(new Vector2s(home.x + zx, home.y + zy), objects, seen);
-          foreach (var zdo in objects.ToList()) {
+          foreach (var zdo in objects) {
             var position = zdo.GetPosition();
             if (position.y < InsideFrom || !watched.TryGetValue(zdo.GetPrefab(), out var kind)) continue;
             // An object near more than one place is kept only by the nearest one.

@@ -266,7 +266,7 @@ namespace Belvodex {
     }
 
     // Whether a deposit is put on the map. Silver out in the open shows only once a wishbone has found it,
-    // and copper in a cave only while enough of it is left.
+    // and a copper rock in pieces only while enough of it is left.
     internal static bool Pinned(ZDO zdo) {
       if (!ores.TryGetValue(zdo.GetPrefab(), out var vein)) return false;
       if (zdo.GetPosition().y >= InsideFrom) return false;
